@@ -205,6 +205,7 @@ namespace AionClientManager.Managing
             string path = GetFullPath(Path.Combine(baseDir, entryName));
             if (!path.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
                 throw new Exception($"Archive entry '{entryName}' points outside the game files folder.");
+            CreateDirectory(GetDirectoryName(path));
             return path;
         }
 
