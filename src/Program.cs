@@ -25,7 +25,7 @@ namespace AionClientManager
                 if (e.Name == "DotNetZip, Version=1.16.0.0, Culture=neutral, PublicKeyToken=6583c7c814667745")
                     return ManifestResourceManager.Load("Resources/DotNetZip.dll");
 
-                else throw new Exception("Tried to resolve an unknown assembly.");
+                else return null;
             };
             Directory.SetCurrentDirectory(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
         }
@@ -39,13 +39,13 @@ namespace AionClientManager
                     switch (Console.In.Read())
                     {
                         case 'C':
-                            await onCancel?.Invoke();
+                            await (onCancel?.Invoke() ?? Task.CompletedTask);
                             break;
                         case 'P':
-                            await onPause?.Invoke();
+                            await (onPause?.Invoke() ?? Task.CompletedTask);
                             break;
                         case 'R':
-                            await onResume?.Invoke();
+                            await (onResume?.Invoke() ?? Task.CompletedTask);
                             break;
                     }
                 }
@@ -89,14 +89,14 @@ namespace AionClientManager
 
             bool found = false;
             for (uint i = 0; i < hosts.Length; i++)
-                if (hosts[i].Split('#')[0].Trim().EndsWith(serviceDomain))
+                if (hosts[i].Split('#')[0].Trim().Split(' ', '\t').Last() == serviceDomain)
                 {
                     hosts[i] = entry;
                     found = true;
                 }
 
             if (found) File.WriteAllLines(@"C:\Windows\System32\drivers\etc\hosts", hosts);
-            else File.AppendAllLines(@"C:\Windows\System32\drivers\etc\hosts", new[] { entry });
+            else File.WriteAllLines(@"C:\Windows\System32\drivers\etc\hosts", hosts.Concat(new[] { entry }));
         }
 
         static async Task Update(string url)
@@ -174,7 +174,7 @@ namespace AionClientManager
                 if (ex is AggregateException ae)
                     ex = ae.InnerExceptions[0];
 
-                Console.WriteLine("{\"Error\":\"" + ex.Message.Replace("\"", "&quot;") + "\"}");
+                Console.WriteLine("{\"Error\":\"" + ex.Message.Replace("\\", "\\\\").Replace("\"", "&quot;").Replace("\r", "\\r").Replace("\n", "\\n").Replace("\t", "\\t") + "\"}");
             }
         }
     }

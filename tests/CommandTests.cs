@@ -1,3 +1,5 @@
+using System.Text.Json;
+
 namespace AionClientManager.Tests;
 
 public class CommandTests
@@ -8,7 +10,7 @@ public class CommandTests
     public void Wrong_arguments_print_usage_and_unknown_commands_are_named()
     {
         foreach (var args in new[] { new string[0], new[] { "/link", "1.2.3.4" }, new[] { "/update" }, new[] { "/delete", "extra" } })
-            Assert.StartsWith("{\"Error\":\"Invalid usage.", Launcher.Run(args)[0]);
+            Assert.StartsWith("Invalid usage.", JsonDocument.Parse(Launcher.Run(args)[0]).RootElement.GetProperty("Error").GetString());
 
         Assert.Equal(new[] { "{\"Error\":\"Unknown command: '/nothing'\"}" }, Launcher.Run("/nothing"));
     }
@@ -16,12 +18,12 @@ public class CommandTests
     [Fact]
     public void Link_replaces_the_line_of_the_domain_or_appends_one()
     {
-        File.WriteAllLines(Launcher.HostsFile, new[] { "127.0.0.1\tlocalhost", "10.0.0.1\tgame.example # old" });
+        File.WriteAllLines(Launcher.HostsFile, new[] { "127.0.0.1\tlocalhost", "9.9.9.9 notgame.example", "10.0.0.1\tgame.example # old" });
 
         Assert.Empty(Launcher.Run("/link", "1.2.3.4", "game.example"));
         Assert.Empty(Launcher.Run("/link", "5.6.7.8", "login.example"));
 
-        Assert.Equal(new[] { "127.0.0.1\tlocalhost", "1.2.3.4\tgame.example", "5.6.7.8\tlogin.example" }, File.ReadAllLines(Launcher.HostsFile));
+        Assert.Equal(new[] { "127.0.0.1\tlocalhost", "9.9.9.9 notgame.example", "1.2.3.4\tgame.example", "5.6.7.8\tlogin.example" }, File.ReadAllLines(Launcher.HostsFile));
     }
 
     [Fact]

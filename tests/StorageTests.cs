@@ -1,4 +1,6 @@
 using System.IO.Compression;
+using System.Net;
+using System.Security.Cryptography;
 
 namespace AionClientManager.Tests;
 
@@ -31,6 +33,16 @@ public class StorageTests : IDisposable
         foreach (var name in new[] { "client.z02", "client.zip" })
             Assert.Equal(File.ReadAllBytes(Path.Combine(storage.ClientDir, name)), File.ReadAllBytes(Path.Combine(Launcher.Parts, name)));
         Assert.Empty(Launcher.Run("/download"));
+
+        // A part sent chunked, with no Content-Length.
+        File.Delete(Path.Combine(Launcher.Parts, "client.zip"));
+        string list = Path.Combine(storage.ClientDir, Path.GetFileName(Storage.PartList.AbsolutePath));
+        File.WriteAllText(list, File.ReadAllText(list).Replace(Storage.Url, "http://127.0.0.1:8643"));
+        using var chunked = new HttpListener { Prefixes = { "http://127.0.0.1:8643/" } };
+        chunked.Start();
+        _ = Task.Run(() => { var context = chunked.GetContext(); context.Response.SendChunked = true; context.Response.OutputStream.Write(File.ReadAllBytes(Path.Combine(storage.ClientDir, "client.zip"))); context.Response.Close(); });
+        Assert.Equal(100, Launcher.Percent(Launcher.Run("/download")[^1]));
+        Assert.Equal(File.ReadAllBytes(Path.Combine(storage.ClientDir, "client.zip")), File.ReadAllBytes(Path.Combine(Launcher.Parts, "client.zip")));
     }
 
     [Fact]
@@ -92,6 +104,26 @@ public class StorageTests : IDisposable
     }
 
     [Fact]
+    public void Unpack_cancelled_reports_no_completion_and_leaves_no_game_files()
+    {
+        Directory.CreateDirectory(storage.ClientDir);
+        using (var zip = ZipFile.Open(Path.Combine(storage.ClientDir, "client.zip"), ZipArchiveMode.Create))
+            for (int i = 0; i < 10; i++)
+                using (var entry = zip.CreateEntry($"data/{i}.bin").Open())
+                    entry.Write(new byte[20000000]);
+        storage.ListParts();
+        storage.Start();
+        CopyParts("client.zip");
+
+        using var unpack = new Launcher("/unpack");
+        Assert.True(unpack.Lines.TryTake(out _, 15000));
+        unpack.Send('C');
+        Assert.True(unpack.Exited(10000));
+        Assert.DoesNotContain(unpack.Lines.GetConsumingEnumerable(), line => Launcher.Percent(line) == 100);
+        Assert.False(Directory.Exists(Launcher.GameFiles));
+    }
+
+    [Fact]
     public void Unpack_refuses_an_entry_that_points_outside_game_files()
     {
         Directory.CreateDirectory(storage.ClientDir);
@@ -107,16 +139,21 @@ public class StorageTests : IDisposable
     }
 
     [Fact]
-    public void Update_needs_the_client_and_replaces_its_files_when_a_newer_version_is_served()
+    public void Update_needs_the_client_and_replaces_its_files_when_a_newer_version_is_served_slowly()
     {
         string updates = Path.Combine(storage.Root, "updates");
         Directory.CreateDirectory(Path.Combine(updates, "1.0.1"));
         File.WriteAllText(Path.Combine(updates, "latest.ver"), "1.0.0\n");
         using (var zip = ZipFile.Open(Path.Combine(updates, "1.0.1", "game-files.zip"), ZipArchiveMode.Create))
+        {
             using (var entry = new StreamWriter(zip.CreateEntry("data/pak.bin").Open()))
                 entry.Write("updated");
+            // Served at 1000 B/s, the update archive takes longer than the update's 20 s HTTP timeout.
+            using (var entry = zip.CreateEntry("data/big.bin").Open())
+                entry.Write(RandomNumberGenerator.GetBytes(22000));
+        }
         storage.ListParts();
-        storage.Start();
+        storage.Start(bytesPerSecond: 1000);
 
         Assert.Equal(new[] { "{\"Error\":\"Can't update the client if it hasn't been installed properly.\"}" }, Launcher.Run("/update", Storage.Url));
 

@@ -278,6 +278,7 @@ namespace AionClientManager.Installing
                             Directory.CreateDirectory(filePath);
                         else
                         {
+                            Directory.CreateDirectory(Path.GetDirectoryName(filePath));
                             using (var stream = file.OpenReader())
                             {
                                 using (FileStream streamWriter = new FileStream(filePath, FileMode.Create))
@@ -290,8 +291,12 @@ namespace AionClientManager.Installing
                         }
                     }
 
-                    // This final report makes listeners always see 100 when the loop ends.
-                    this.UnpackProgress?.Invoke(new Progress(100, GetSpeed()));
+                    // This final report makes listeners see 100 when every entry is unpacked; a
+                    // cancelled unpack removes its partial folder instead, so that it can start again.
+                    if (!this.IsClientUnpackingCanceled)
+                        this.UnpackProgress?.Invoke(new Progress(100, GetSpeed()));
+                    else if (Directory.Exists(".game-files"))
+                        Directory.Delete(".game-files", true);
 
                     // Speed is how many bytes are processed per second.
                     // time is in ticks that is 1⁄10,000,000 of second.

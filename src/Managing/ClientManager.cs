@@ -191,7 +191,10 @@ namespace AionClientManager.Managing
                         UnpackProgress?.Invoke(new Progress(100.0 * processed / total, 10000000.0 * processed / (Now.Ticks - time)));
                     }
 
-                    UnpackProgress?.Invoke(new Progress(100, 10000000.0 * processed / (Now.Ticks - time)));
+                    if (!IsClientUnpackingCanceled)
+                        UnpackProgress?.Invoke(new Progress(100, 10000000.0 * processed / (Now.Ticks - time)));
+                    else if (Exists(".game-files"))
+                        Delete(".game-files", true);
                 }
             });
         }
@@ -240,7 +243,7 @@ namespace AionClientManager.Managing
                     string updateDownloadPath = Path.Combine(Temporary.GetPath("update", autoCreateDirectory: true), "game-files.zip");
 
                     using (var message = new HttpRequestMessage(HttpMethod.Get, $"{url}/updates/{latestVer}/game-files.zip"))
-                    using (var response = await client.SendAsync(message))
+                    using (var response = await client.SendAsync(message, HttpCompletionOption.ResponseHeadersRead))
                     {
                         UpdateProgress?.Invoke(new Progress(20));
                         response.EnsureSuccessStatusCode();

@@ -76,7 +76,7 @@ namespace AionClientManager.Services
                     {
                         byte[] buff = new byte[16384];
 
-                        long total = RemoteFile.Content.Headers.ContentLength.Value;
+                        long total = RemoteFile.Content.Headers.ContentLength ?? 0;
                         long downloaded = 0;
 
                         long time = DateTime.Now.Ticks;
@@ -104,7 +104,7 @@ namespace AionClientManager.Services
                                 {
                                     Downloaded = downloaded,
                                     Speed = 1.0 * _1s * count / dt,
-                                    Total = total
+                                    Total = Math.Max(total, downloaded)
                                 };
 
                                 time = nowTime;
@@ -117,7 +117,7 @@ namespace AionClientManager.Services
                         {
                             Downloaded = downloaded,
                             Speed = 1.0 * 10000000 * count / (DateTime.Now.Ticks - time),
-                            Total = total
+                            Total = Math.Max(total, downloaded)
                         });
                     }
 
