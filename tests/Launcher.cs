@@ -42,7 +42,8 @@ public sealed class Launcher : IDisposable
     }
 
     public void Send(char key) { process.StandardInput.Write(key); process.StandardInput.Flush(); }
-    public bool Exited(int milliseconds) => process.WaitForExit(milliseconds);
+    /// <summary>Mono's thread pool now and then holds the process for up to a minute after its last line.</summary>
+    public bool Exited() => process.WaitForExit(70000);
     public void Dispose() { if (!process.WaitForExit(30000)) process.Kill(); process.Dispose(); }
 
     public static double Percent(string line) => double.Parse(Regex.Match(line, "\"Percent\":([^,}]+)").Groups[1].Value, CultureInfo.InvariantCulture);

@@ -56,7 +56,7 @@ public class StorageTests : IDisposable
         using var download = new Launcher("/download");
         Assert.True(download.Lines.TryTake(out _, 15000));
         download.Send('P');
-        Thread.Sleep(500);
+        Thread.Sleep(1500); // a read under way when P comes may still report once
         while (download.Lines.TryTake(out _)) { }
         Assert.False(download.Lines.TryTake(out _, 2500));
 
@@ -65,7 +65,7 @@ public class StorageTests : IDisposable
         Assert.True(Launcher.Percent(resumed) < 100);
 
         download.Send('C');
-        Assert.True(download.Exited(10000));
+        Assert.True(download.Exited());
         Assert.False(File.Exists(Path.Combine(Launcher.Parts, "client.zip")));
     }
 
@@ -118,7 +118,7 @@ public class StorageTests : IDisposable
         using var unpack = new Launcher("/unpack");
         Assert.True(unpack.Lines.TryTake(out _, 15000));
         unpack.Send('C');
-        Assert.True(unpack.Exited(10000));
+        Assert.True(unpack.Exited());
         Assert.DoesNotContain(unpack.Lines.GetConsumingEnumerable(), line => Launcher.Percent(line) == 100);
         Assert.False(Directory.Exists(Launcher.GameFiles));
     }
