@@ -2,15 +2,10 @@ using AionClientManager.Managing;
 using AionClientManager.Services;
 using System;
 using System.IO;
-using System.Net.Http;
 using System.Reflection;
 using System.Threading.Tasks;
 using static AionCore.Serialization.Json;
 using static AionClientManager.Services.Temporary;
-using AionCore.Services;
-using Ionic.Zip;
-using Ionic.Crc;
-using AionCore.Crypto;
 using System.Linq;
 using AionCore.Resources;
 
