@@ -210,7 +210,7 @@ namespace AionClientManager.Installing
                         long duration = DateTime.Now.Ticks - begin;
                         // Ticks are 1/10,000,000 of a second. For example, 50,000,000 bytes in
                         // 5,000,000 ticks (0.5 s) gives 100,000,000 bytes per second.
-                        processingSpeed = 10000000d * fileSize / duration;
+                        processingSpeed = 1d * TimeSpan.TicksPerSecond * fileSize / duration;
                     }
                     // Progress counts parts, not bytes. The 2nd of 4 parts reports 50.
                     this.VerifyIntegrityProgress?.Invoke(new Progress(100d * (i + 1) / this.ClientFiles.Length, processingSpeed));
@@ -301,7 +301,7 @@ namespace AionClientManager.Installing
                     // Speed is how many bytes are processed per second.
                     // time is in ticks that is 1⁄10,000,000 of second.
                     // Therefore, to get bytes per second we multiple bytes on 10,000,000 and divide to time.
-                    double GetSpeed() => 10000000d * processed / (DateTime.Now.Ticks - time);
+                    double GetSpeed() => 1d * TimeSpan.TicksPerSecond * processed / (DateTime.Now.Ticks - time);
                 }
             });
         }

@@ -137,7 +137,7 @@ namespace AionClientManager.Managing
                             File.Delete(path);
 
                         time = Now.Ticks - time;
-                        speed = 10000000.0 * size / time;
+                        speed = 1.0 * TimeSpan.TicksPerSecond * size / time;
                     }
 
                     VerifyIntegrityProgress?.Invoke(new Progress((i + 1) * 100.0 / ClientFiles.Length, speed));
@@ -188,11 +188,11 @@ namespace AionClientManager.Managing
                             stream.CopyTo(outStream);
 
                         processed += file.CompressedSize;
-                        UnpackProgress?.Invoke(new Progress(100.0 * processed / total, 10000000.0 * processed / (Now.Ticks - time)));
+                        UnpackProgress?.Invoke(new Progress(100.0 * processed / total, 1.0 * TimeSpan.TicksPerSecond * processed / (Now.Ticks - time)));
                     }
 
                     if (!IsClientUnpackingCanceled)
-                        UnpackProgress?.Invoke(new Progress(100, 10000000.0 * processed / (Now.Ticks - time)));
+                        UnpackProgress?.Invoke(new Progress(100, 1.0 * TimeSpan.TicksPerSecond * processed / (Now.Ticks - time)));
                     else if (Exists(".game-files"))
                         Delete(".game-files", true);
                 }

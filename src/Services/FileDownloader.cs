@@ -96,14 +96,13 @@ namespace AionClientManager.Services
 
                             long nowTime = DateTime.Now.Ticks;
                             long dt = nowTime - time;
-                            const long _1s = 10000000;
 
-                            if (dt >= _1s)
+                            if (dt >= TimeSpan.TicksPerSecond)
                             {
                                 var progress = new DownloadProgressEventArgs
                                 {
                                     Downloaded = downloaded,
-                                    Speed = 1.0 * _1s * count / dt,
+                                    Speed = 1.0 * TimeSpan.TicksPerSecond * count / dt,
                                     Total = Math.Max(total, downloaded)
                                 };
 
@@ -116,7 +115,7 @@ namespace AionClientManager.Services
                         OnDownloadProgress?.Invoke(new DownloadProgressEventArgs
                         {
                             Downloaded = downloaded,
-                            Speed = 1.0 * 10000000 * count / (DateTime.Now.Ticks - time),
+                            Speed = 1.0 * TimeSpan.TicksPerSecond * count / (DateTime.Now.Ticks - time),
                             Total = Math.Max(total, downloaded)
                         });
                     }
