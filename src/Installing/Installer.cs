@@ -231,7 +231,7 @@ namespace AionClientManager.Installing
             // The path is relative to the current directory, so it must match the one used for
             // extraction below.
             if (Directory.Exists(".game-files"))
-                throw new Exception($"Client is already unpacked.");
+                throw new Exception("Client is already unpacked.");
 
             LocalStorage.EnsureAvailableFreeSpace(21474836480); //20 GBytes
 

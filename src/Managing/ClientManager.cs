@@ -150,7 +150,7 @@ namespace AionClientManager.Managing
         public Task UnpackClient()
         {
             if (Exists(".game-files"))
-                throw new Exception($"Client is already unpacked.");
+                throw new Exception("Client is already unpacked.");
 
             LocalStorage.EnsureAvailableFreeSpace(20 * 1024 * 1024 * 1024L);
 
@@ -217,7 +217,7 @@ namespace AionClientManager.Managing
             return Task.Run(async () =>
             {
                 if (!File.Exists(Path.Combine(".game-files", "bin32", "AION.bin")))
-                    throw new Exception($"Can't update the client if it hasn't been installed properly.");
+                    throw new Exception("Can't update the client if it hasn't been installed properly.");
 
                 UpdateProgress?.Invoke(new Progress(0));
 

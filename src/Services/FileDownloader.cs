@@ -41,7 +41,7 @@ namespace AionClientManager.Services
             Exceptions.ThrowIfEmptyOrWhitespace(path, nameof(path));
 
             if (!(Task?.IsCompleted ?? true))
-                throw new Exception($"Cannot prepare next download until the previous one finishes.");
+                throw new Exception("Cannot prepare next download until the previous one finishes.");
 
             RemoteFile = remoteFile;
             Path = path;
@@ -65,7 +65,7 @@ namespace AionClientManager.Services
         public Task Download()
         {
             if (Task != null)
-                throw new Exception($"Downloading of the file was already started.");
+                throw new Exception("Downloading of the file was already started.");
 
             return Task = Task.Run(async () =>
             {
